@@ -13,8 +13,8 @@ public class EngineSetupTests
         Reset();
     }
 
-    // Kept out of the constructor: Mono may read EngineSetup.Root as soon as a method that names it
-    // is compiled, which must come after TempData.Use.
+    // A method of its own, because Mono may read EngineSetup.Root as soon as a method that names it
+    // is compiled, and the constructor must first have run TempData.Use.
     static void Reset()
     {
         Assert.StartsWith(TempData.Folder, EngineSetup.Root);
